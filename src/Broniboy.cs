@@ -22,7 +22,6 @@ using System.Timers;
 using LormeDor.Front.Broniboy.Timers;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
-using Resto.Front.Api.Modals;
 
 namespace LormeDor.Front.Broniboy
 {

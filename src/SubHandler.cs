@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading;
 using Get.Common.Cache;
 using LormeDor.Front.Broniboy.Properties;
-using Get.Common.Extensions;
-using Get.Common.Helpers;
 using LormeDor.Front.Broniboy.Timers;
 using Resto.Front.Api.Data.Orders;
 using LormeDor.Front.Broniboy.BroniboyClient.DTOs;
