@@ -51,6 +51,18 @@ namespace LormeDor.Front.Broniboy.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://maps.google.com/maps/api/geocode/json")]
+        public string GoogleMapsUrl {
+            get {
+                return ((string)(this["GoogleMapsUrl"]));
+            }
+            set {
+                this["GoogleMapsUrl"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("00000000-0000-0000-0000-000000000000")]
         public string PlaceId {
             get {
