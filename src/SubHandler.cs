@@ -257,7 +257,7 @@ namespace LormeDor.Front.Broniboy
                             }
 
 
-                            if (LastOrders.FirstOrDefault(last => (last.DropOff.Count > 0 && last.DropOff[0].ExternalOrderId == deliveryOrder.Id.ToString())) == null)
+                            if (LastOrders.FirstOrDefault(last => (last.DropOff.Count > 0 && last.DropOff[0].ExternalOrderId == deliveryOrder.DeliveryId.ToString())) == null)
                             {
                                 PluginContext.Log.Info("Datum.DropOff[0].ExternalOrderId == IDeliveryOrder.Id == null condition");
                                 if (ordersResponce.Data.Any(o => o.DropOff[0].ExternalOrderId == deliveryOrder.DeliveryId.ToString()))

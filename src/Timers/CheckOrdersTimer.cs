@@ -163,7 +163,7 @@ namespace LormeDor.Front.Broniboy.Timers
 																	_deliveryOrder, credentials);
 																_deliveryOrder =
 																	PluginContext.Operations.GetDeliveryOrderById(
-																		Guid.Parse(prev.DropOff[0].ExternalOrderId));
+																		_deliveryOrder.Id);
 															}
 
 															if (_deliveryOrder.DeliveryStatus < Resto.Front.Api.Data.Brd.DeliveryStatus.Waiting)
@@ -174,7 +174,7 @@ namespace LormeDor.Front.Broniboy.Timers
 																	_deliveryOrder, false);
 																_deliveryOrder =
 																	PluginContext.Operations.GetDeliveryOrderById(
-																		Guid.Parse(prev.DropOff[0].ExternalOrderId));
+																		_deliveryOrder.Id);
 															}
 
 															if (_deliveryOrder.DeliveryStatus == Resto.Front.Api.Data.Brd.DeliveryStatus.Waiting)
@@ -182,7 +182,7 @@ namespace LormeDor.Front.Broniboy.Timers
 																PluginContext.Operations.SendDelivery(credentials, _deliveryOrder);
 																_deliveryOrder =
 																	PluginContext.Operations.GetDeliveryOrderById(
-																		Guid.Parse(prev.DropOff[0].ExternalOrderId));
+																		_deliveryOrder.Id);
 															}
 														}
 														else if (_deliveryOrder.DeliveryStatus < Resto.Front.Api.Data.Brd.DeliveryStatus.OnWay)
@@ -218,7 +218,7 @@ namespace LormeDor.Front.Broniboy.Timers
 															PluginContext.Operations.PrepareDeliveryForSending(credentials, _deliveryOrder, false);
 															_deliveryOrder =
 																PluginContext.Operations.GetDeliveryOrderById(
-																	Guid.Parse(prev.DropOff[0].ExternalOrderId));
+																	_deliveryOrder.Id);
 														}
 
 														if (_deliveryOrder.DeliveryStatus == Resto.Front.Api.Data.Brd.DeliveryStatus.Waiting)
@@ -226,7 +226,7 @@ namespace LormeDor.Front.Broniboy.Timers
 															PluginContext.Operations.SendDelivery(credentials, _deliveryOrder);
 															_deliveryOrder =
 																PluginContext.Operations.GetDeliveryOrderById(
-																	Guid.Parse(prev.DropOff[0].ExternalOrderId));
+																	_deliveryOrder.Id);
 														}
 
 														if (_deliveryOrder.DeliveryStatus == Resto.Front.Api.Data.Brd.DeliveryStatus.OnWay)
