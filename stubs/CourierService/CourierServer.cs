@@ -90,6 +90,7 @@ namespace CourierService
                 }
                 if (path.StartsWith(ControlPath) && request.HttpMethod == "POST")
                 {
+                    query.Add(HttpUtility.ParseQueryString(ReadBody(request)));
                     return Control(path.Substring(ControlPath.Length), query);
                 }
                 if (!path.StartsWith(ApiBase))
@@ -108,7 +109,7 @@ namespace CourierService
                 }
                 if (request.HttpMethod == "POST" && (route == "orders/verify" || route == "orders/create"))
                 {
-                    var body = JsonNode.Parse(new System.IO.StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd()) as JsonObject;
+                    var body = JsonNode.Parse(ReadBody(request)) as JsonObject;
                     return Place(body, store: route == "orders/create");
                 }
                 if (request.HttpMethod == "POST" && parts.Length == 3 && parts[0] == "orders" && parts[2] == "cancel")
@@ -118,6 +119,9 @@ namespace CourierService
                 return (404, ErrorBody(404, "not found"));
             }
         }
+
+        private static string ReadBody(HttpListenerRequest request) =>
+            new System.IO.StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
 
         private JsonNode ListOrders(NameValueCollection query)
         {
@@ -209,7 +213,10 @@ namespace CourierService
             return (200, JsonValue.Create("canceled"));
         }
 
-        /// <summary>The couriers' side: POST /control/orders/{id or number}?state=..&amp;courier_state=..&amp;courier=..</summary>
+        /// <summary>
+        /// The couriers' side: POST /control/orders/{id or number} with the form fields (or query) state,
+        /// courier_state and courier (the courier's name), each optional.
+        /// </summary>
         private (int, JsonNode) Control(string key, NameValueCollection query)
         {
             var order = _orders.FirstOrDefault(o => (string)o["id"] == key || o["number"].ToString() == key);
