@@ -191,7 +191,8 @@ namespace CourierService
                 _orders.Add(order);
                 Console.WriteLine($"order {order["number"]} created, id {order["id"]}, price {price}");
             }
-            return (200, new JsonObject { ["success"] = true, ["status_code"] = 200, ["data"] = order.DeepClone() });
+            // create answers in an envelope, verify with the priced order alone, as ApiClient reads them
+            return (200, store ? new JsonObject { ["success"] = true, ["status_code"] = 200, ["data"] = order.DeepClone() } : order);
         }
 
         private (int, JsonNode) Cancel(string id)

@@ -36,8 +36,12 @@ namespace FrontHost
         {
             _dataFolder = Directory.CreateDirectory(dataFolder).FullName;
             _console = TextWriter.Synchronized(console);
-            _logFile = TextWriter.Synchronized(new StreamWriter(Path.Combine(_dataFolder, "host.log"), true) { AutoFlush = true });
-            DeliveryOrderChanged = _changes.ObserveOn(new EventLoopScheduler(start => new System.Threading.Thread(start) { IsBackground = true }));
+            var log = new FileStream(Path.Combine(_dataFolder, "host.log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+            _logFile = TextWriter.Synchronized(new StreamWriter(log) { AutoFlush = true });
+            // One pipeline for all subscribers: each change reaches them in turn, in the order raised.
+            var changed = _changes.ObserveOn(new EventLoopScheduler(start => new System.Threading.Thread(start) { IsBackground = true })).Publish();
+            changed.Connect();
+            DeliveryOrderChanged = changed;
         }
 
         /// <summary>Every message shown: its kind, title and text.</summary>
