@@ -31,7 +31,6 @@ namespace Resto.Front.Api.Data.Security
 
     public interface ICredentials
     {
-        IUser User { get; }
     }
 }
 
