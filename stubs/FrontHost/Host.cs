@@ -1,7 +1,7 @@
 // Stand-in for the POS front host's services to a plug-in: operations, notifications, log and data
 // folder, over its own staff and delivery orders kept in memory. Every change of an order, the
 // host's own commands' and the plug-in's alike, raises DeliveryOrderChanged in order on one
-// background thread.
+// background thread. While a cashier has an order open, the plug-in's changes to it fail as in use.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,6 +27,7 @@ namespace FrontHost
 
         private readonly IReadOnlyList<User> _staff = new[] { BroniboyCourier, OwnCourier, Cashier };
         private readonly List<DeliveryOrder> _orders = new List<DeliveryOrder>();
+        private readonly HashSet<Guid> _open = new HashSet<Guid>();
         private readonly Subject<EntityChangedEventArgs<IDeliveryOrder>> _changes = new Subject<EntityChangedEventArgs<IDeliveryOrder>>();
         private readonly string _dataFolder;
         private readonly TextWriter _console;
@@ -93,6 +94,23 @@ namespace FrontHost
 
         public DeliveryOrder Cancel(int number) => Change(() => Order(number), o => o.DeliveryStatus = DeliveryStatus.Cancelled);
 
+        /// <summary>A cashier opens the order on the POS: until Leave, the plug-in's changes to it fail as in use.</summary>
+        public void Open(int number)
+        {
+            lock (_orders)
+            {
+                _open.Add(Order(number).Id);
+            }
+        }
+
+        public void Leave(int number)
+        {
+            lock (_orders)
+            {
+                _open.Remove(Order(number).Id);
+            }
+        }
+
         public DeliveryOrder Find(int number)
         {
             lock (_orders)
@@ -114,6 +132,10 @@ namespace FrontHost
 
         private DeliveryOrder Order(Guid id) =>
             _orders.FirstOrDefault(o => o.Id == id) ?? throw new EntityNotFoundException($"Order {id} not found");
+
+        /// <summary>The order for a change by the plug-in, which fails while a cashier has it open.</summary>
+        private DeliveryOrder Editable(Guid id) =>
+            _open.Contains(id) ? throw new EntityAlreadyInUseException($"Order {Order(id).Number} is open on the POS") : Order(id);
 
         /// <summary>Applies a change to one order and raises DeliveryOrderChanged with its new state.</summary>
         private DeliveryOrder Change(Func<DeliveryOrder> find, Action<DeliveryOrder> change = null)
@@ -190,7 +212,7 @@ namespace FrontHost
         {
             foreach (var group in ((EditSession)editSession).Changes.GroupBy(c => c.OrderId))
             {
-                Change(() => Order(group.Key), o =>
+                Change(() => Editable(group.Key), o =>
                 {
                     foreach (var (_, apply) in group)
                     {
@@ -201,7 +223,7 @@ namespace FrontHost
         }
 
         public void ChangeDeliveryConfirmTime(DateTime confirmTime, IDeliveryOrder order, ICredentials credentials) =>
-            Change(() => Order(order.Id), o =>
+            Change(() => Editable(order.Id), o =>
             {
                 o.ConfirmTime = confirmTime;
                 if (o.DeliveryStatus == DeliveryStatus.Unconfirmed)
@@ -211,7 +233,7 @@ namespace FrontHost
             });
 
         public void PrintOrderItems(ICredentials credentials, IOrder order, IReadOnlyList<IOrderCookingItem> items) =>
-            Change(() => Order(order.Id), o =>
+            Change(() => Editable(order.Id), o =>
             {
                 var printed = items.OfType<ProductItem>().Select(i => i.Id).ToHashSet();
                 o.Items = o.Items.Select(i => i is ProductItem p && printed.Contains(p.Id)
@@ -220,7 +242,7 @@ namespace FrontHost
             });
 
         public void PrepareDeliveryForSending(ICredentials credentials, IDeliveryOrder order, bool printBill) =>
-            Change(() => Order(order.Id), o =>
+            Change(() => Editable(order.Id), o =>
             {
                 if (o.DeliveryStatus > DeliveryStatus.Waiting)
                 {
@@ -230,7 +252,7 @@ namespace FrontHost
             });
 
         public void SendDelivery(ICredentials credentials, IDeliveryOrder order) =>
-            Change(() => Order(order.Id), o =>
+            Change(() => Editable(order.Id), o =>
             {
                 if (o.DeliveryStatus != DeliveryStatus.Waiting)
                 {

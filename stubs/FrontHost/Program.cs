@@ -18,6 +18,7 @@ namespace FrontHost
             "  courier <order#> <staff#>               set or change the order's courier\n" +
             "  cook <order#>                           start cooking all its items\n" +
             "  close <order#> | cancel <order#>        close or cancel the order\n" +
+            "  open <order#> | leave <order#>          open the order on the POS (the plug-in's changes wait) or leave it\n" +
             "  show [<order#>]                         status, courier, comment, actual delivery time\n" +
             "  quit";
 
@@ -120,6 +121,12 @@ namespace FrontHost
                     break;
                 case "cancel":
                     Console.WriteLine(host.Cancel(Number(0)));
+                    break;
+                case "open":
+                    host.Open(Number(0));
+                    break;
+                case "leave":
+                    host.Leave(Number(0));
                     break;
                 case "show":
                     foreach (var order in rest.Length > 0 ? new[] { host.Find(Number(0)) } : host.Orders())
