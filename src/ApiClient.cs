@@ -241,13 +241,13 @@ namespace LormeDor.Front.Broniboy
                 var response = clientAdress == null ?
 
                 ApiRequest<GoogleMapsRequestDto>(
-                    endpoint: $"{AppSettings.Default.GoogleMapsUrl}?address=г.{AppSettings.Default.City}+ул.{AppSettings.Default.Street}+д.{AppSettings.Default.House}&key=YOUR_GOOGLE_MAPS_API_KEY",
+                    endpoint: $"{AppSettings.Default.GoogleMapsUrl}?address=г.{Uri.EscapeDataString(AppSettings.Default.City)}+ул.{Uri.EscapeDataString(AppSettings.Default.Street)}+д.{Uri.EscapeDataString(AppSettings.Default.House)}&key=YOUR_GOOGLE_MAPS_API_KEY",
                     method: "GET",
                     out var errorMessage,
                     body: null) :
 
                 ApiRequest<GoogleMapsRequestDto>(
-                    endpoint: $"{AppSettings.Default.GoogleMapsUrl}?address=г.{clientAdress.City}+ул.{clientAdress.Street}+д.{clientAdress.House}&key=YOUR_GOOGLE_MAPS_API_KEY",
+                    endpoint: $"{AppSettings.Default.GoogleMapsUrl}?address=г.{Uri.EscapeDataString(clientAdress.City)}+ул.{Uri.EscapeDataString(clientAdress.Street)}+д.{Uri.EscapeDataString(clientAdress.House)}&key=YOUR_GOOGLE_MAPS_API_KEY",
                     method: "GET",
                     out errorMessage,
                     body: null);

@@ -2,9 +2,10 @@
  * Plugin entry point. On construction it logs matching POS users, verifies the courier settings
  * and the courier service connection, starts the order check timer, subscribes to delivery order
  * changes and starts a one-minute internet check. Verification stops at the first failing setting
- * and shows a POS error message, after which the host is asked to shut the plugin down. Delivery
- * order changes reach SubHandler only once cooking has started for every item. Dispose releases
- * the order-change subscription held in the static CompositeDisposable.
+ * and shows a POS error message, after which the host is asked to shut the plugin down and nothing
+ * is started. Delivery order changes reach SubHandler only once cooking has started for every item.
+ * Dispose releases the order-change subscription held in the static CompositeDisposable and stops
+ * both timers.
  */
 using LormeDor.Front.Broniboy.Api.DTOs;
 using Resto.Front.Api;
@@ -58,6 +59,7 @@ namespace LormeDor.Front.Broniboy
                 if (!VerifyConfigData())
                 {
                     PluginContext.Shutdown("Plugin was disposed, because configuration data not valid!");
+                    return;
                 }
 
                 CheckOrdersTimer.GetInstance();
@@ -206,8 +208,10 @@ namespace LormeDor.Front.Broniboy
         }
         public void Dispose()
         {
-            // Ends the delivery order subscription added in the constructor.
+            // Ends the delivery order subscription added in the constructor, and stops both timers.
             _subscriptions?.Dispose();
+            _checkConnectionTimer?.Dispose();
+            CheckOrdersTimer.Timer?.Dispose();
         }
     }
 }

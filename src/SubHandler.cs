@@ -115,7 +115,7 @@ namespace LormeDor.Front.Broniboy
                             var defaultDeliveryDuration = PluginContext.Operations.GetHostDeliverySettings().DefaultDeliveryDuration;
 
                             var orderItems = new List<BroniboyClient.DTOs.Items>();
-                            foreach (IOrderProductItem item in deliveryOrder.Items.Where(i => !i.Deleted))
+                            foreach (IOrderProductItem item in deliveryOrder.Items.OfType<IOrderProductItem>().Where(i => !i.Deleted))
                             {
                                 string id = item.Id.ToString();
                                 string name = item.Product.Name;
@@ -200,7 +200,9 @@ namespace LormeDor.Front.Broniboy
 
                             try
                             {
-                                if (!ordersResponce.Data.Any(o => o.DropOff[0].ExternalOrderId == order.DropOff[0].ExternalOrderId))
+                                // Without the service's list, an order this plug-in has already sent counts as there.
+                                if (!(ordersResponce?.Data.Any(o => o.DropOff[0].ExternalOrderId == order.DropOff[0].ExternalOrderId)
+                                      ?? CheckOrdersTimer.SendedOrderCache.Contains(deliveryOrder.DeliveryId)))
                                 {
                                     PluginContext.Log.Info("Datum.DropOff[0].ExternalOrderId == order.DropOff[0].ExternalOrderId == null condition");
                                     ApiClient.Instance.VerifyOrder(order, out ErrorMessageDto error);
@@ -233,6 +235,7 @@ namespace LormeDor.Front.Broniboy
                             catch (EntityAlreadyInUseException)
                             {
                                 PluginContext.Operations.AddErrorMessage("Необходимо выйти из заказа, чтобы применились изменения!", "Broniboy");
+                                CheckOrdersTimer.SendedOrderCache.AddOrUpdate(deliveryOrder.DeliveryId, (deliveryOrder.Id, CourierState.CourierNotAssigned, "accepted"));
                                 Thread.Sleep(10000);
                                 var credentials = PluginContext.Operations.AuthenticateByPin(_pinCourier);
                                 var editSession = PluginContext.Operations.CreateEditSession();
@@ -260,7 +263,7 @@ namespace LormeDor.Front.Broniboy
                             if (LastOrders.FirstOrDefault(last => (last.DropOff.Count > 0 && last.DropOff[0].ExternalOrderId == deliveryOrder.DeliveryId.ToString())) == null)
                             {
                                 PluginContext.Log.Info("Datum.DropOff[0].ExternalOrderId == IDeliveryOrder.Id == null condition");
-                                if (ordersResponce.Data.Any(o => o.DropOff[0].ExternalOrderId == deliveryOrder.DeliveryId.ToString()))
+                                if (ordersResponce?.Data.Any(o => o.DropOff[0].ExternalOrderId == deliveryOrder.DeliveryId.ToString()) == true)
                                 {
                                     LastOrders.Add(ordersResponce.Data.FirstOrDefault(rce => rce.DropOff[0].ExternalOrderId == deliveryOrder.DeliveryId.ToString()));
                                 }

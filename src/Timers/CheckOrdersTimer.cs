@@ -16,6 +16,7 @@ namespace LormeDor.Front.Broniboy.Timers
 	{
 		public static System.Threading.Timer Timer;
 		private static readonly object _locker = new object();
+		private static readonly object _checkLocker = new object();
 
 		public static int TimerCallBackTimeOut = 1000 * LormeDor.Front.Broniboy.Properties.AppSettings.Default.TimerInSeconds;
 
@@ -68,6 +69,11 @@ namespace LormeDor.Front.Broniboy.Timers
 		{
 			var courierState = CourierState.CourierNotAssigned;
 			var lastCourierState = string.Empty;
+			var stateBeforeCheck = string.Empty;
+			if (!Monitor.TryEnter(_checkLocker))
+			{
+				return;
+			}
 			try
 			{
 				var lastOrders = SubHandler.LastOrders ?? new System.Collections.Generic.List<Data>();
@@ -117,6 +123,7 @@ namespace LormeDor.Front.Broniboy.Timers
 											{
 												courierState = brinoboyOrderValue.courierState;
 												lastCourierState = brinoboyOrderValue.stateString;
+												stateBeforeCheck = lastCourierState;
 											}
 
 											switch (order.State)
@@ -133,7 +140,7 @@ namespace LormeDor.Front.Broniboy.Timers
 												case "canceled":
 													if (lastCourierState == "canceled")
 													{
-														return;
+														break;
 													}
 
 													session.ChangeDeliveryCourier(false, _deliveryOrder, null);
@@ -144,7 +151,6 @@ namespace LormeDor.Front.Broniboy.Timers
 														$"Доставка заказа № {_deliveryOrder.Number} отменена Broniboy!", "Broniboy");
 													SendedOrderCache.AddOrUpdate(_deliveryOrder.DeliveryId,
 														(_deliveryOrder.Id, courierState, "canceled"));
-													SubHandler.CompletedOrdersCache.AddOrUpdate(_deliveryOrder.DeliveryId.ToString(), "canceled");
 
 													break;
 												case "on_way":
@@ -242,8 +248,6 @@ namespace LormeDor.Front.Broniboy.Timers
 															session.ChangeDeliveryActualDeliverTime(DateTime.Now, _deliveryOrder);
 															SendedOrderCache.AddOrUpdate(_deliveryOrder.DeliveryId,
 																(_deliveryOrder.Id, courierState, "finished"));
-															SubHandler.CompletedOrdersCache.AddOrUpdate(_deliveryOrder.DeliveryId.ToString(),
-																"finished");
 														}
 													}
 
@@ -314,6 +318,12 @@ namespace LormeDor.Front.Broniboy.Timers
 												PluginContext.Operations.SubmitChanges(credentials, session);
 											}
 
+											// Marked done only once its changes are made, so that refused ones are tried again.
+											if (lastCourierState == "finished" || lastCourierState == "canceled")
+											{
+												SubHandler.CompletedOrdersCache.AddOrUpdate(_deliveryOrder.DeliveryId.ToString(), lastCourierState);
+											}
+
 										}
 									}
 								}
@@ -327,7 +337,11 @@ namespace LormeDor.Front.Broniboy.Timers
 					if (orders.Data.FirstOrDefault(rce => rce.DropOff[0].ExternalOrderId == lastOrder.DropOff[0].ExternalOrderId) ==
 						null)
 					{
-						SubHandler.Handler(_deliveryOrder);
+						if (SendedOrderCache.TryGetById(Guid.Parse(lastOrder.DropOff[0].ExternalOrderId),
+							out (Guid iikoId, CourierState courierState, string stateString) vanished))
+						{
+							SubHandler.Handler(PluginContext.Operations.TryGetDeliveryOrderById(vanished.iikoId));
+						}
 					}
 				}
 			}
@@ -335,11 +349,15 @@ namespace LormeDor.Front.Broniboy.Timers
 			{
 				PluginContext.Operations.AddErrorMessage("Необходимо выйти из заказа, чтобы применились изменения.", "Broniboy");
 				SendedOrderCache.AddOrUpdate(_deliveryOrder.DeliveryId,
-					(_deliveryOrder.Id, CourierState.CourierArrived, lastCourierState));
+					(_deliveryOrder.Id, courierState, stateBeforeCheck));
 			}
 			catch (Exception e)
 			{
 				PluginContext.Log.Error(string.Format("{0}", e));
+			}
+			finally
+			{
+				Monitor.Exit(_checkLocker);
 			}
 		}
 

@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Linq;
 using FrontHost;
+using LormeDor.Front.Broniboy.BroniboyClient.DTOs;
 using LormeDor.Front.Broniboy.Properties;
 using LormeDor.Front.Broniboy.Timers;
 using Resto.Front.Api.Data.Brd;
@@ -71,6 +73,41 @@ namespace LormeDor.Front.Broniboy.Tests
             Assert.Null(cancelled.Courier);
             Assert.EndsWith("-Заказ был отменен на стороне Broniboy", cancelled.Comment);
             Assert.True(Shown("Error", $"Доставка заказа № {order.Number} отменена Broniboy!"));
+        }
+
+        [Fact]
+        public void Changes_refused_while_the_order_is_open_on_the_POS_are_made_once_it_is_left()
+        {
+            var order = Send(NewOrder());
+            AtServiceSet(order, ("state", "on_way"), ("courier", Courier));
+            Poll();
+
+            Host.Open(order.Number);
+            AtServiceSet(order, ("state", "finished"), ("courier_state", "courier-arrived"));
+            Poll();
+            Assert.True(Shown("Error", "Необходимо выйти из заказа, чтобы применились изменения."));
+            Assert.Equal(DeliveryStatus.OnWay, Host.Find(order.Number).DeliveryStatus);
+
+            Host.Leave(order.Number);
+            Poll();
+
+            var delivered = Host.Find(order.Number);
+            Assert.Equal(DeliveryStatus.Delivered, delivered.DeliveryStatus);
+            Assert.EndsWith($"-Курьер {Courier} прибыл за заказом!", delivered.Comment);
+        }
+
+        [Fact]
+        public void An_order_the_courier_service_no_longer_lists_is_sent_again()
+        {
+            // Sent before and then lost by the courier service: known to the plug-in, missing from the service's list.
+            var order = Host.SetCourier(NewOrder().Number, FrontHost.Host.BroniboyCourier);
+            CheckOrdersTimer.SendedOrderCache.AddOrUpdate(order.DeliveryId, (order.Id, CourierState.CourierNotAssigned, "accepted"));
+            SubHandler.LastOrders.Add(new Data { DropOff = new List<DropOffAllOrders> { new DropOffAllOrders { ExternalOrderId = order.DeliveryId.ToString() } } });
+
+            Poll();
+
+            Assert.Equal("accepted", AtService(order).State);
+            Assert.True(Shown("Notification", $"ЗАКАЗ {order.Number} УСПЕШНО ОТПРАВЛЕН В БРОНИБОЙ!"));
         }
 
         [Fact]

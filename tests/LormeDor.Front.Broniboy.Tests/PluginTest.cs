@@ -69,7 +69,7 @@ namespace LormeDor.Front.Broniboy.Tests
         {
             ApiClient.Instance = null;
             var plugin = new Broniboy();
-            CheckOrdersTimer.Timer.Change(Timeout.Infinite, Timeout.Infinite);
+            CheckOrdersTimer.Timer?.Change(Timeout.Infinite, Timeout.Infinite);
             Host.DeliveryOrderChanged.Subscribe(e => { lock (_seen) _seen.Add(e.Entity.Number); });
             return plugin;
         }

@@ -66,5 +66,22 @@ namespace LormeDor.Front.Broniboy.Tests
             Assert.All(new[] { noCourier, noStreet, noPhone }, o => Assert.Null(AtService(o)));
             Assert.DoesNotContain(Messages("Notification"), m => m.Text.Contains("УСПЕШНО ОТПРАВЛЕН"));
         }
+
+        [Fact]
+        public void An_order_open_on_the_POS_when_it_is_sent_is_followed_once_it_is_left()
+        {
+            var order = NewOrder();
+            Host.Open(order.Number);
+            Host.SetCourier(order.Number, FrontHost.Host.BroniboyCourier);
+            Host.StartCooking(order.Number);
+            Eventually(() => Shown("Error", "Необходимо выйти из заказа, чтобы применились изменения!"), "the comment to be refused");
+            Host.Leave(order.Number);
+            Eventually(() => Host.Find(order.Number).Comment == "-Курьер не назначен", "the comment once the order is left");
+
+            AtServiceSet(order, ("courier_state", "courier-assigned"), ("courier", "Иван Курьеров"));
+            Poll();
+
+            Assert.Equal("-Курьер не назначен-На заказ назначен курьер Иван Курьеров", Host.Find(order.Number).Comment);
+        }
     }
 }

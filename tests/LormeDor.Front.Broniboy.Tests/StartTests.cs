@@ -1,5 +1,6 @@
 using System;
 using LormeDor.Front.Broniboy.Properties;
+using LormeDor.Front.Broniboy.Timers;
 using Xunit;
 
 namespace LormeDor.Front.Broniboy.Tests
@@ -18,7 +19,8 @@ namespace LormeDor.Front.Broniboy.Tests
 
         /// <summary>
         /// Each case breaks its own setting and every setting checked after it, so only the first
-        /// check in the start's order may speak; the host is then asked to shut the plug-in down.
+        /// check in the start's order may speak; the host is then asked to shut the plug-in down, and
+        /// neither the order poll nor the order-change subscription starts.
         /// </summary>
         [Theory]
         [InlineData(0, "Не верно указан пин-код курьера")]
@@ -33,8 +35,13 @@ namespace LormeDor.Front.Broniboy.Tests
             if (firstBroken <= 2) settings.City = "";
             if (firstBroken <= 3) settings.Token = "wrong-token";
 
-            Start();
+            var timer = CheckOrdersTimer.Timer;
 
+            Start();
+            Host.StartCooking(NewOrder().Number);
+            Settle();
+
+            Assert.Same(timer, CheckOrdersTimer.Timer);
             var shown = Assert.Single(Errors());
             Assert.Contains(error, shown.Text);
             Assert.Single(Shutdowns);

@@ -168,7 +168,7 @@ namespace LormeDor.Front.Broniboy.BroniboyClient.DTOs
     {
         [JsonPropertyName("name")] [JsonProperty("name")] public string Name { get; set; }
 
-        [JsonPropertyName("location")] [JsonProperty("location")] public Location Location { get; set; }
+        [JsonPropertyName("location")] [JsonProperty("location")] public LocationGoogle Location { get; set; }
     }
 
     public class LocationGoogle
