@@ -286,25 +286,25 @@ namespace LormeDor.Front.Broniboy
 
                 if (response != null && !string.IsNullOrEmpty(response.Meta.Next))
                 {
-                    OrdersResponse recursionResponse = null;
+                    OrdersResponse nextPageResponse = null;
 
-                    var res = response.Meta.Next;
+                    var nextPage = response.Meta.Next;
 
                     do
                     {
                         // Next is passed through as the endpoint unchanged, so it may be a
                         // relative path or an absolute URL.
-                        recursionResponse = ApiRequest<OrdersResponse>(
-                            endpoint: res,
+                        nextPageResponse = ApiRequest<OrdersResponse>(
+                            endpoint: nextPage,
                             method: "GET",
                             out errorMessage,
                             body: null);
 
-                        response.Data.AddRange(recursionResponse.Data);
+                        response.Data.AddRange(nextPageResponse.Data);
 
-                        res = recursionResponse.Meta.Next;
+                        nextPage = nextPageResponse.Meta.Next;
 
-                    } while (!string.IsNullOrEmpty(recursionResponse.Meta.Next));
+                    } while (!string.IsNullOrEmpty(nextPageResponse.Meta.Next));
                 }
 
                 if (response != null)

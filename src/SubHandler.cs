@@ -77,7 +77,7 @@ namespace LormeDor.Front.Broniboy
                                 {
                                     if (orderBroniboy.DropOff[0].Contents != null && orderBroniboy.DropOff[0].Contents.Contains("iikoOS"))
                                     {
-                                        if (LastOrders.Count < 1 || LastOrders.FirstOrDefault(rce => (rce != null && rce.DropOff[0].ExternalOrderId == orderBroniboy.DropOff[0].ExternalOrderId)) == null)
+                                        if (LastOrders.Count < 1 || LastOrders.FirstOrDefault(o => (o != null && o.DropOff[0].ExternalOrderId == orderBroniboy.DropOff[0].ExternalOrderId)) == null)
                                         {
                                             if (orderBroniboy != null)
                                                 LastOrders.Add(orderBroniboy);
@@ -140,9 +140,9 @@ namespace LormeDor.Front.Broniboy
                             var deliveryInterval = new List<string> { BroniboyClient.DateTimeFormatter.Format(deliveryOrder.ExpectedDeliverTime) };
                             deliveryOrder = PluginContext.Operations.GetDeliveryOrderById(deliveryOrder.Id);
                             var currentDuration = deliveryOrder.Duration ?? TimeSpan.Zero;
-                            var gettingCookingOrderItems = deliveryOrder.Items.Select(x => x as IOrderCookingItem)
+                            var longestCookingTime = deliveryOrder.Items.Select(x => x as IOrderCookingItem)
                                                                                             .Where(i => !i.Deleted).Select(i => i.CookingTime).Max();
-                            var advancedOrderDuration = gettingCookingOrderItems ?? TimeSpan.Zero;
+                            var advancedOrderDuration = longestCookingTime ?? TimeSpan.Zero;
                             var deliveryTsToSend = BroniboyClient.DateTimeFormatter.Format(deliveryOrder.ExpectedDeliverTime - currentDuration + advancedOrderDuration);
 
                             string building = string.IsNullOrEmpty(deliveryOrder.Address.Building) ? string.Empty : "/" + deliveryOrder.Address.Building;
@@ -151,7 +151,7 @@ namespace LormeDor.Front.Broniboy
                             string additionalInfo = deliveryOrder.Comment;
                             string flat = deliveryOrder.Address.Flat;
                             string entrance = deliveryOrder.Address.Entrance;
-                            string dodorPhone = deliveryOrder.Address.Doorphone;
+                            string doorphone = deliveryOrder.Address.Doorphone;
                             decimal buyoutAmount = deliveryOrder.Payments.Count == 0 ? 0 : deliveryOrder.Payments.Where(p => p.IsPrepay).Sum(p => p.Sum);
                             var takingAmount = deliveryOrder.ResultSum - buyoutAmount;
                             decimal takingAmountEnd = takingAmount;
@@ -169,7 +169,7 @@ namespace LormeDor.Front.Broniboy
                                     Address = street,
                                     Flat = flat,
                                     Entrance = entrance,
-                                    AccessCodeEntrance = dodorPhone
+                                    AccessCodeEntrance = doorphone
                                 },
                                 BuyoutAmount = takingAmount,
                                 TakingAmount = takingAmountEnd,
@@ -265,7 +265,7 @@ namespace LormeDor.Front.Broniboy
                                 PluginContext.Log.Info("Datum.DropOff[0].ExternalOrderId == IDeliveryOrder.Id == null condition");
                                 if (ordersResponce?.Data.Any(o => o.DropOff[0].ExternalOrderId == deliveryOrder.DeliveryId.ToString()) == true)
                                 {
-                                    LastOrders.Add(ordersResponce.Data.FirstOrDefault(rce => rce.DropOff[0].ExternalOrderId == deliveryOrder.DeliveryId.ToString()));
+                                    LastOrders.Add(ordersResponce.Data.FirstOrDefault(o => o.DropOff[0].ExternalOrderId == deliveryOrder.DeliveryId.ToString()));
                                 }
                             }
                             PluginContext.Log.Info($"---------------------------");

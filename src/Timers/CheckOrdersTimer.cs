@@ -101,7 +101,7 @@ namespace LormeDor.Front.Broniboy.Timers
 							}
 
 							var prev = lastOrders
-								.FirstOrDefault(rce => rce.DropOff[0].ExternalOrderId == order.DropOff[0].ExternalOrderId);
+								.FirstOrDefault(o => o.DropOff[0].ExternalOrderId == order.DropOff[0].ExternalOrderId);
 							if (prev != null)
 							{
 								var id = Guid.Parse(prev.DropOff[0].ExternalOrderId);
@@ -119,10 +119,10 @@ namespace LormeDor.Front.Broniboy.Timers
 											var session = PluginContext.Operations.CreateEditSession();
 											var credentials = PluginContext.Operations.AuthenticateByPin(_pin);
 											if (SendedOrderCache.TryGetById(_deliveryOrder.DeliveryId,
-												out (Guid iikoId, CourierState courierState, string stateString) brinoboyOrderValue))
+												out (Guid iikoId, CourierState courierState, string stateString) broniboyOrderValue))
 											{
-												courierState = brinoboyOrderValue.courierState;
-												lastCourierState = brinoboyOrderValue.stateString;
+												courierState = broniboyOrderValue.courierState;
+												lastCourierState = broniboyOrderValue.stateString;
 												stateBeforeCheck = lastCourierState;
 											}
 
@@ -206,13 +206,13 @@ namespace LormeDor.Front.Broniboy.Timers
 														SendedOrderCache.AddOrUpdate(_deliveryOrder.DeliveryId,
 															(_deliveryOrder.Id, courierState, "on_way"));
 													}
-													catch (NotSupportedException i)
+													catch (NotSupportedException ex)
 													{
 														PluginContext.Operations.AddErrorMessage(
 															"Текущие настройки оплаты доставки не позволяют произвести отправку, пожалуйста поменяйте настройку в конфиг файле или измените настройку в iiko office проводить оплату!",
 															"Broniboy");
 														PluginContext.Log.Error(
-															$"The current delivery payment settings do not allow sending, please change the setting in the config file or change the setting in iiko office to make payments {i}");
+															$"The current delivery payment settings do not allow sending, please change the setting in the config file or change the setting in iiko office to make payments {ex}");
 													}
 
 													break;
@@ -334,7 +334,7 @@ namespace LormeDor.Front.Broniboy.Timers
 
 				foreach (var lastOrder in lastOrders)
 				{
-					if (orders.Data.FirstOrDefault(rce => rce.DropOff[0].ExternalOrderId == lastOrder.DropOff[0].ExternalOrderId) ==
+					if (orders.Data.FirstOrDefault(o => o.DropOff[0].ExternalOrderId == lastOrder.DropOff[0].ExternalOrderId) ==
 						null)
 					{
 						if (SendedOrderCache.TryGetById(Guid.Parse(lastOrder.DropOff[0].ExternalOrderId),
