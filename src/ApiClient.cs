@@ -106,7 +106,7 @@ namespace LormeDor.Front.Broniboy
 
                 // A 308 reply is turned into a WebException, which the general catch below logs
                 // and rethrows to the caller.
-                if (response.StatusCode == (HttpStatusCode)308)
+                if (response.StatusCode == HttpStatusCode.PermanentRedirect)
                 {
                     throw new WebException("Неверно указан протокол в конфигурационном файле плагина, проверьте правильность ввода http|https!", WebExceptionStatus.ProtocolError);
                 }
