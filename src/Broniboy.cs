@@ -33,7 +33,7 @@ namespace LormeDor.Front.Broniboy
         /// Static, so it is shared by all instances; once disposed, Rx disposes anything added to
         /// it later immediately.
         /// </summary>
-        private static readonly CompositeDisposable _subscriptions = new System.Reactive.Disposables.CompositeDisposable();
+        private static readonly CompositeDisposable _subscriptions = new CompositeDisposable();
         private static System.Timers.Timer _checkConnectionTimer;
         /// <summary>
         /// Written only by CheckInternetConnection, which runs on the timer's thread.
@@ -154,7 +154,7 @@ namespace LormeDor.Front.Broniboy
                 // unknown courier id are caught below; other exceptions propagate to the
                 // constructor's catch.
                 PluginContext.Operations.AuthenticateByPin(Properties.AppSettings.Default.CourierPin.ToString());
-                var ss = PluginContext.Operations.GetUserById(Properties.AppSettings.Default.Courierid);
+                PluginContext.Operations.GetUserById(Properties.AppSettings.Default.Courierid);
             }
             catch (AuthenticationException ex)
             {

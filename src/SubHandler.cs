@@ -154,7 +154,6 @@ namespace LormeDor.Front.Broniboy
                             string doorphone = deliveryOrder.Address.Doorphone;
                             decimal buyoutAmount = deliveryOrder.Payments.Count == 0 ? 0 : deliveryOrder.Payments.Where(p => p.IsPrepay).Sum(p => p.Sum);
                             var takingAmount = deliveryOrder.ResultSum - buyoutAmount;
-                            decimal takingAmountEnd = takingAmount;
                             string clientPhone = deliveryOrder.Client.Phones[0].Value;
                             string contents = "iikoOS " + deliveryOrder.Comment;
                             string externalOrderId = deliveryOrder.DeliveryId.ToString();
@@ -163,8 +162,8 @@ namespace LormeDor.Front.Broniboy
                             {
                                 Address = new Address1
                                 {
-                                    Longitude = (double)clientCoordinate.Lng,
-                                    Latitude = (double)clientCoordinate.Lat,
+                                    Longitude = clientCoordinate.Lng,
+                                    Latitude = clientCoordinate.Lat,
                                     Floor = floor,
                                     Address = street,
                                     Flat = flat,
@@ -172,7 +171,7 @@ namespace LormeDor.Front.Broniboy
                                     AccessCodeEntrance = doorphone
                                 },
                                 BuyoutAmount = takingAmount,
-                                TakingAmount = takingAmountEnd,
+                                TakingAmount = takingAmount,
                                 ClientPhone = clientPhone,
                                 Contents = contents,
                                 DeliveryInterval = deliveryInterval,
@@ -188,9 +187,9 @@ namespace LormeDor.Front.Broniboy
                                 {
                                     Address = new Addresses()
                                     {
-                                        Longitude = (double)restCoordinate.Lng,
-                                        Latitude = (double)restCoordinate.Lat,
-                                        DeliveryComment = deliveryOrder.Address.AdditionalInfo != null ? deliveryOrder.Address.AdditionalInfo : null,
+                                        Longitude = restCoordinate.Lng,
+                                        Latitude = restCoordinate.Lat,
+                                        DeliveryComment = deliveryOrder.Address.AdditionalInfo,
                                         Address = $"{AppSettings.Default.Street} д.{AppSettings.Default.House}"
                                     },
                                     EstimatedTime = deliveryTsToSend,

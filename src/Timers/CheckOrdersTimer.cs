@@ -18,7 +18,7 @@ namespace LormeDor.Front.Broniboy.Timers
 		private static readonly object _locker = new object();
 		private static readonly object _checkLocker = new object();
 
-		public static int TimerCallBackTimeOut = 1000 * LormeDor.Front.Broniboy.Properties.AppSettings.Default.TimerInSeconds;
+		public static int TimerCallBackTimeOut = 1000 * AppSettings.Default.TimerInSeconds;
 
 		private static string _pin;
 
